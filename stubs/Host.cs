@@ -12,12 +12,18 @@ namespace ModuleShared
 
         public ConsoleLogger(TextWriter output = null)
         {
-            this.output = TextWriter.Synchronized(output ?? Console.Out);
+            this.output = output ?? Console.Out;
         }
 
-        public void Info(string message) => output.WriteLine($"[Info] {message}");
-        public void Warning(string message) => output.WriteLine($"[Warning] {message}");
-        public void ConsoleOutput(string message) => output.WriteLine($"[Console] {message}");
+        public void Info(string message) => Write($"[Info] {message}");
+        public void Warning(string message) => Write($"[Warning] {message}");
+        public void ConsoleOutput(string message) => Write($"[Console] {message}");
+
+        // Lines come from several threads; a caller that reads the writer locks it too.
+        private void Write(string line)
+        {
+            lock (output) output.WriteLine(line);
+        }
     }
 
     // Makes a new settings object and applies each "Section.Field=Value" line of the file to it.
