@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Net;
 using ModuleShared;
 using System.Linq;
 using steamcmdplugin;
@@ -71,6 +73,15 @@ namespace TheForestModule
 
         private void InstallOxide()
         {
+            if (!module.settings.Config.InstallOxide) return;
+            string zipFile = Path.Combine(WorkingDir, "Oxide.zip");
+            using (WebClient client = new WebClient())
+            {
+                client.DownloadFile(module.settings.Config.OxideURL, zipFile);
+            }
+            ZipFile.ExtractToDirectory(zipFile, WorkingDir, true);
+            File.Delete(zipFile);
+            module.log.Info("Oxide was installed");
         }
         #endregion
 

@@ -32,6 +32,8 @@ namespace TheForestModule
 
             public string SteamCMDPath = "./TheForest/";
 
+            public string OxideURL = "https://umod.org/games/the-forest/download";
+
             [StringSelectionSource(typeof(SelectionSources), "IPSelectionSource", false, false)]
             [ProvisionSetting("Server IP Binding", "IPAddress", "0.0.0.0")]
             [WebSetting("Server IP Binding", "", false, "serverip", "IPAddress", "", false, "", "", "", "")]

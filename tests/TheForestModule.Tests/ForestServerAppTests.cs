@@ -159,6 +159,24 @@ namespace TheForestModule.Tests
             WaitFor(() => app.State == ApplicationState.Stopped && app.Users.Count == 0);
         }
 
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void UpdateUnpacksOxideOverTheServerOnlyWhenItIsOn(bool installOxide)
+        {
+            string zip = Path.Combine(folder, "oxide-build.zip");
+            using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                archive.CreateEntry("TheForestDedicatedServer_Data/Managed/Oxide.Core.dll");
+            }
+            Load($"Config.InstallOxide={installOxide}", $"Config.OxideURL={new Uri(zip)}");
+            // The second update unpacks over what the first one left.
+            app.Update();
+            app.Update();
+            Assert.Equal(installOxide, File.Exists(Path.Combine(folder, "556450", "TheForestDedicatedServer_Data/Managed/Oxide.Core.dll")));
+            Assert.False(File.Exists(Path.Combine(folder, "556450", "Oxide.zip")));
+        }
+
         [Fact]
         public void SleepIsRefused()
         {
