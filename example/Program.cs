@@ -8,9 +8,9 @@ module.Init(out IApplicationWrapper app, out _);
 module.PostInit();
 int shown = 0;
 string line;
-while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
+while ((line = Console.ReadLine()?.Trim()) != null && line != "quit")
 {
-    string[] command = line.Trim().Split(' ', 2);
+    string[] command = line.Split(' ', 2);
     try
     {
         switch (command[0])
