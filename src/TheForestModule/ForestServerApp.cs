@@ -232,7 +232,7 @@ namespace TheForestModule
         public void Stop()
         {
             State = ApplicationState.Killing;
-            ApplicationProcess.Kill();
+            ApplicationProcess?.Kill();
         }
 
         [ScheduleableTask("")]
@@ -241,7 +241,7 @@ namespace TheForestModule
             if (State != ApplicationState.Stopped)
             {
                 Stop();
-                return RunningTask.Success;
+                ApplicationProcess?.WaitForExit();
             }
             State = ApplicationState.Updating;
             return module.steamcmd.UpdateAndInstallApplication(ApplicationName, "", null);

@@ -84,6 +84,8 @@ namespace TheForestModule.Tests
             Load($"Config.SteamCMDPath={Path.Combine(folder, "file", "server")}");
             Assert.Equal(ActionResult.Failure, app.Start());
             Assert.Equal(ApplicationState.Failed, app.State);
+            // No server was ever set up: there is nothing to stop.
+            app.Stop();
         }
 
         [Fact]
@@ -126,7 +128,7 @@ namespace TheForestModule.Tests
         }
 
         [Fact]
-        public void UpdateReinstallsWhenStoppedAndStopsARunningServer()
+        public void UpdateReinstallsTheServerAndStopsItFirstWhenRunning()
         {
             Load();
             app.Update();
@@ -135,6 +137,7 @@ namespace TheForestModule.Tests
             app.Start();
             app.Update();
             WaitFor(() => app.State == ApplicationState.Stopped);
+            Assert.Equal(2, app.GetConsoleEntries().Count(e => e.Source == "SteamCMD"));
             features.RequestFeature<Steamcmdhelper>().CurrentApp = new Steamcmdhelper.AppInfo { ID = 1 };
             app.Update();
             Assert.Equal(ApplicationState.Failed, app.State);
