@@ -125,7 +125,6 @@ namespace TheForestModule
                 Win32RequiresConsoleAssistant = true,
                 Win32CAUnityCompatibility = true
             };
-            int appId = CurrentApp.ID;
             List<string> launchArgs = new List<string>
             {
                 "-showlogs", "-batchmode",
@@ -159,14 +158,9 @@ namespace TheForestModule
         private void ApplicationProcess_OutputDataReceived(object sender, DataReceivedEventArgs e)
         {
             string data = e.Data;
-            ConsoleEntry entry = new ConsoleEntry
-            {
-                Contents = data
-            };
-
             if (!ProcessOutput(data) && !string.IsNullOrWhiteSpace(data))
             {
-                AddConsoleEntry(entry);
+                AddConsoleEntry(new ConsoleEntry { Contents = data });
                 module.log.ConsoleOutput(data);
             }
         }
