@@ -41,7 +41,7 @@ namespace TheForestModule
             app.PostInit();
         }
 
-        public override System.Collections.Generic.IEnumerable<SettingStore> SettingStores
+        public override IEnumerable<SettingStore> SettingStores
         {
             get
             {
