@@ -21,7 +21,7 @@ namespace TheForestModule
 
     public class ForestServerApp : AppServerBase, IApplicationWrapper, IHasReadableConsole, IHasWriteableConsole, IHasSimpleUserList
     {
-        private readonly Dictionary<SupportedOS, string> SRCDSAppPath = new Dictionary<SupportedOS, string> { { SupportedOS.Windows, "TheForestDedicatedServer.exe" }, { SupportedOS.Linux, "TheForestDedicatedServer" } };
+        private readonly Dictionary<SupportedOS, string> ServerFileNames = new Dictionary<SupportedOS, string> { { SupportedOS.Windows, "TheForestDedicatedServer.exe" }, { SupportedOS.Linux, "TheForestDedicatedServer" } };
         private readonly ModuleMain module;
         private readonly string ConfigFile = "Server.cfg";
 
@@ -88,7 +88,7 @@ namespace TheForestModule
 
         private Steamcmdhelper.AppInfo CurrentApp => module.steamcmd.CurrentApp;
         private string WorkingDir => Path.Combine(module.settings.Config.SteamCMDPath, CurrentApp.ID.ToString());
-        private string ServerFile => Path.Combine(WorkingDir, SRCDSAppPath[module.os]);
+        private string ServerFile => Path.Combine(WorkingDir, ServerFileNames[module.os]);
 
         private string SavesDir => Path.Combine(WorkingDir, "Saves");
 
